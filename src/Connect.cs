@@ -362,7 +362,7 @@ namespace SQLMate
                 //PID가 가리키는 프로세스 값 가져오기
                 System.Diagnostics.Process proc = System.Diagnostics.Process.GetProcessById((int)pid);
                 //실행 중인 IDE 인스턴스의 Hwnd값과 포그라운드 윈도우의 Hwnd값이 같으면 실행
-                if (thisDTE.MainWindow.HWnd == (int)activeHwnd)
+                if (thisDTE.MainWindow.HWnd == activeHwnd)
                 {
                     //Config File 의 값에 따라 현재 설정값 정의
                     nextOSLang = (defaultOSLang == "" || defaultOSLang == "ENG") ? "HAN" : "ENG";
