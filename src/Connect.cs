@@ -411,7 +411,7 @@ namespace SQLMate
             {
                 using (System.IO.StreamReader txtFile = System.IO.File.OpenText(this.cfgPath))
                 {
-                    osLang = txtFile.ReadLine();
+                    osLang = txtFile.ReadLine() ?? "";
                 }
             }
 
