@@ -87,9 +87,10 @@ namespace SQLMate
 
                     // Removes any command left from an earlier registration so that
                     // AddNamedCommand2 does not fail on a duplicate name.
-                    for (int i = 1; i <= commands.Count; i++)
+                    // Runs from the end so that a deletion does not skip the command after it.
+                    for (int i = commands.Count; i >= 1; i--)
                     {
-                        if (commands.Item(i).Name == "SQLMate.Connect.SQLMate")
+                        if (commands.Item(i).Name == "SQLMate.Connect.SQLMate" || commands.Item(i).Name == "SQLMate.Connect.SQLMateToolWindowForm")
                         {
                             commands.Item(i).Delete();
                         }
@@ -110,6 +111,13 @@ namespace SQLMate
                         button.Style = MsoButtonStyle.msoButtonCaption;
                         // Make the CommandBar visible:
                         this.ourCustomToolbar.Visible = true;
+                    }
+
+                    Command toolWindowCommand = commands.AddNamedCommand2(_addInInstance, "SQLMateToolWindowForm", "SQL Mate Tool Window", "Opens the SQL Mate tool window", true, 59, ref contextGUIDS, (int)vsCommandStatus.vsCommandStatusSupported+(int)vsCommandStatus.vsCommandStatusEnabled, (int)vsCommandStyle.vsCommandStyleText, vsCommandControlType.vsCommandControlTypeButton);
+
+                    if ((toolWindowCommand != null) && (sqlMatePopup != null))
+                    {
+                        toolWindowCommand.AddControl(sqlMatePopup.CommandBar, 2);
                     }
 
                     // The stored mode survives restarts; only a missing or empty config falls back
@@ -154,6 +162,7 @@ namespace SQLMate
             {
                 Command toolsPopupCommand = commands.Item("SQLMate.Connect.SQLMate", -1);
                 toolsPopupCommand.Delete();
+                commands.Item("SQLMate.Connect.SQLMateToolWindowForm", -1).Delete();
                 // Unsubscribing with a new delegate instance works because delegates with the same
                 // target and method are equal.
                 k_keyListener.KeyDown -= new KeyEventHandler(k_keyListener_KeyDown);
@@ -217,6 +226,10 @@ namespace SQLMate
                 
                 
                 
+            }
+            else if (commandName == "SQLMate.Connect.SQLMateToolWindowForm")
+            {
+                status = vsCommandStatus.vsCommandStatusSupported | vsCommandStatus.vsCommandStatusEnabled;
             }
         }
 
