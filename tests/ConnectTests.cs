@@ -146,10 +146,14 @@ public class ConnectTests : IDisposable
     [Fact]
     public void Second_setup_replaces_the_commands_of_the_first()
     {
-        Load(new Connect());
+        Connect first = new Connect();
+        Load(first);
         Load(connect);
+        string[] names = CommandNames.ToArray();
+        first.OnDisconnection(ext_DisconnectMode.ext_dm_HostShutdown, ref custom);
+
         Assert.False(File.Exists(ErrorLogPath));
-        Assert.Equal(new[] { "SQLMate.Connect.SQLMate", "SQLMate.Connect.SQLMateToolWindowForm" }, CommandNames);
+        Assert.Equal(new[] { "SQLMate.Connect.SQLMate", "SQLMate.Connect.SQLMateToolWindowForm" }, names);
     }
 
     [Fact]
