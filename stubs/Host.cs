@@ -32,7 +32,7 @@ namespace Stubs
 
         public static T Wrap<T>(object target) { return (T)new Stand(target, typeof(T)).GetTransparentProxy(); }
 
-        public static object Unwrap(object o)
+        private static object Unwrap(object o)
         {
             Stand stand = RemotingServices.IsTransparentProxy(o) ? RemotingServices.GetRealProxy(o) as Stand : null;
             return stand != null ? stand.target : o;
@@ -92,10 +92,10 @@ namespace Stubs
         {
             WindowList = new WindowList(this);
             Application = Stand.Wrap<EnvDTE80.DTE2>(this);
-            Bars.Add("MenuBar", null, null, null);
+            BarControls menuBar = Bars.Add("MenuBar", null, null, null).Controls;
             foreach (string menu in new[] { "File", "Tools", "Help" })
             {
-                Bars["MenuBar"].Controls.Add(MsoControlType.msoControlPopup, null, null, null, null).Caption = menu;
+                menuBar.Add(MsoControlType.msoControlPopup, null, null, null, null).Caption = menu;
             }
             MainWindow = new Window(this, null);
             ServiceCache.ExtensibilityModel = Application;
