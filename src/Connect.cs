@@ -435,6 +435,9 @@ namespace SQLMate
         {
             //strMode = {"R" = 덮어쓰기, "A" = 덧붙이기 };
 
+            // The folder (C:\SQLMate) is created when missing, so neither the config nor the log write fails on it.
+            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(strFile)));
+
             if(strMode == "R")
             {
                 System.IO.File.WriteAllText(@strFile, inputText);

@@ -119,6 +119,20 @@ public class ConnectTests : IDisposable
         Assert.Equal("HAN", Stored);
     }
 
+    [Fact]
+    public void Setup_creates_a_missing_config_folder()
+    {
+        // Connect's own paths have no folder here, so point them at one that does not exist.
+        string folder = Path.Combine(dir, "SQLMate");
+        foreach (string field in new[] { "cfgPath", "errLog" })
+        {
+            typeof(Connect).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(connect, Path.Combine(folder, field + ".txt"));
+        }
+        Load(connect);
+        Press(Keys.KanaMode);
+        Assert.Equal("HAN", File.ReadAllText(Path.Combine(folder, "cfgPath.txt")));
+    }
+
     [Theory]
     [InlineData("", "ENG")]
     [InlineData("HAN", "HAN")]
