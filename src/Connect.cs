@@ -166,6 +166,7 @@ namespace SQLMate
                 // Unsubscribing with a new delegate instance works because delegates with the same
                 // target and method are equal.
                 k_keyListener.KeyDown -= new KeyEventHandler(k_keyListener_KeyDown);
+                k_keyListener.Enabled = false;
                 if (this.ourCustomToolbar != null) {
                     this.ourCustomToolbar.Delete();
                 }
