@@ -287,7 +287,7 @@ namespace SQLMate
         {
             //실행 중인 VS IDE 이스턴스를 가져오기
             DTE2 thisDTE = ServiceCache.ExtensibilityModel.DTE as DTE2;
-            IntPtr hWnd = (IntPtr)thisDTE.ActiveWindow.HWnd;
+            IntPtr hWnd = thisDTE.ActiveWindow.HWnd;
 
             //현재 언어값을 저장할 변수
             string osLang = "ING";
@@ -326,7 +326,7 @@ namespace SQLMate
         {
             //실행중인 VS IDE 인스턴스를 가져오기
             DTE2 thisDTE = ServiceCache.ExtensibilityModel.DTE as DTE2;
-            IntPtr hWnd = (IntPtr)thisDTE.ActiveWindow.HWnd;
+            IntPtr hWnd = thisDTE.ActiveWindow.HWnd;
             
             //키보드 핸들 값 가져오기
             IntPtr imeWnd = ImmGetContext(hWnd);
