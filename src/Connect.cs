@@ -293,12 +293,12 @@ namespace SQLMate
             string osLang = "ING";
 
             //키보드 핸들 값 가져오기
-            IntPtr imeWnd = ImmGetContext(hWnd);
+            IntPtr hIMC = ImmGetContext(hWnd);
             try
             {
                 //현재 키보드 입력 상태(언어) 조회
                 int conversion, sentence;
-                ImmGetConversionStatus(imeWnd, out conversion, out sentence);
+                ImmGetConversionStatus(hIMC, out conversion, out sentence);
 
                 // Any nonzero conversion flag counts as Korean, so a mode such as full-shape
                 // without native input still reads as "HAN".
@@ -315,7 +315,7 @@ namespace SQLMate
             {
                 // The context from ImmGetContext must be released with the same window handle,
                 // even when the lookup fails.
-                ImmReleaseContext(hWnd, imeWnd);
+                ImmReleaseContext(hWnd, hIMC);
             }
         }
         /// <summary>
@@ -329,7 +329,7 @@ namespace SQLMate
             IntPtr hWnd = thisDTE.ActiveWindow.HWnd;
             
             //키보드 핸들 값 가져오기
-            IntPtr imeWnd = ImmGetContext(hWnd);
+            IntPtr hIMC = ImmGetContext(hWnd);
             try
             {
 
@@ -340,14 +340,14 @@ namespace SQLMate
                 int conversion,sentence = 0;
                 // The status read here is not used; the new mode is written whatever the current
                 // one is.
-                ImmGetConversionStatus(imeWnd, out conversion, out sentence);
+                ImmGetConversionStatus(hIMC, out conversion, out sentence);
                 //현재 키보드 입력상태(언어)를 변경하려는 방식으로 변경
-                ImmSetConversionStatus(imeWnd, conv, 0);
+                ImmSetConversionStatus(hIMC, conv, 0);
 
             }
             finally
             {
-                ImmReleaseContext(hWnd, imeWnd);
+                ImmReleaseContext(hWnd, hIMC);
             }
         }
 
